@@ -246,7 +246,7 @@ namespace tcpCommandPanel
             // attempted.
             if (scanIniFile(iniFile) != 0)
             {
-                statusStrip1.Text = "Error parsing ini file !";
+                toolStripStatusLabel1.Text = "Error parsing ini file !";
                 return;
             }
             if (checkHostParameters() != 0)
