@@ -421,10 +421,11 @@ namespace tcpCommandPanel
             IPAddress[] auxList;
             try
             {
-                // The first address returned is used. Return value 2 is still nonzero, so the
-                // constructor stops as for any other error.
+                // The first IPv4 address is used, as the client is IPv4; without one, the first
+                // address. Return value 2 is still nonzero, so the constructor stops as for any
+                // other error.
                 auxList = Dns.GetHostAddresses(ipString[2]);
-                hostIP = auxList[0];
+                hostIP = Array.Find(auxList, a => a.AddressFamily == AddressFamily.InterNetwork) ?? auxList[0];
             }
             catch (Exception e)
             {
@@ -757,6 +758,8 @@ namespace tcpCommandPanel
 
         private void timer_buttonClicking_Tick(object sender, EventArgs e)
         {
+            if (myButtons.Count == 0)
+                return;
             commandButton workBtn = (commandButton)myButtons[nextCommandButton];
 
             try

@@ -193,6 +193,20 @@ namespace tcpCommandPanel.Tests
             Assert.Equal(sent, Received());
         }
 
+        [Fact]
+        public void AutoClickingWithoutButtonsClicksNothing()
+        {
+            Open(Ini(5025, ""));
+            var autoClicking = Find<CheckBox>("cB_autoClicking");
+
+            Find<TextBox>("tB_timerButtonSwitch").Text = "1";
+            autoClicking.Checked = true;
+            WaitFor(() => false, 1500);
+
+            Assert.True(autoClicking.Checked);
+            Assert.Contains("Started auto - clicking", ConsoleText);
+        }
+
         [Theory]
         [InlineData(null, "Ini file not found !", "not found.")]
         [InlineData("$! btnFontSize 10\r\n", "Error parsing ini file !", "IPSettings not found")]
