@@ -308,6 +308,7 @@ namespace tcpCommandPanel
                     vMaxSize = vStringSize;
                 }
             }
+            g.Dispose();
 
             // Example: a caption measuring 80x13 gives a 100x25 button and a 110x29 grid pitch.
             btnSize.Height = (int)vMaxSize.Height + 12;
@@ -378,7 +379,7 @@ namespace tcpCommandPanel
             // The 10000 ms interval only matters if it is re-enabled.
             timerCheckConnection.Enabled = false;
             timerCheckConnection.Interval = 10000;
-            timerReceive.Enabled = true;
+            timerReceive.Enabled = cB_printServerResponse.Checked;
             retryCounter = 0;
             return 0;
         } // end of openConnection
@@ -404,9 +405,9 @@ namespace tcpCommandPanel
 
             try
             {
-                // Convert.ToInt16 limits the port to 23..32767; a larger value overflows and is
+                // Convert.ToUInt16 limits the port to 23..65535; a larger value overflows and is
                 // reported by the catch.
-                port = Convert.ToInt16(ipString[4]);
+                port = Convert.ToUInt16(ipString[4]);
                 if (port < 23)
                 {
                     aConsole.AppendText("\r\n Error: host port must not be smaller then 23 !");
@@ -465,7 +466,7 @@ namespace tcpCommandPanel
                 if (tmpString.IndexOf("$!") ==0)
                 {
                      strings = tmpString.Split(whiteSpace, 8);
-                     if(strings[1] == "host")
+                     if(strings.Length > 1 && strings[1] == "host")
                      {
                          ipString = strings;
                          ipSettingsFound = true;
@@ -492,7 +493,7 @@ namespace tcpCommandPanel
                 if (tmpString.IndexOf("$!") == 0)
                 {
                     strings = tmpString.Split(whiteSpace, 8);
-                    if (strings[1] == "btnFontSize")
+                    if (strings.Length > 1 && strings[1] == "btnFontSize")
                     {
                         fontSizeFound = true;
                         if (strings.GetLength(0) < 3)
@@ -622,9 +623,9 @@ namespace tcpCommandPanel
             commandButton workBtn = null;
 
             // Button.ToString() yields "System.Windows.Forms.Button, Text: <caption>", so the part
-            // after ':' is the caption.
+            // after the first ':' is the caption.
             String strTmp = aObject.ToString();
-            workStr = strTmp.Split(new char[] { ':' });// get only the button 
+            workStr = strTmp.Split(new char[] { ':' }, 2);// get only the button 
             
             tmpString = workStr[1].Trim();
                 

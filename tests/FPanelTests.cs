@@ -37,7 +37,7 @@ namespace tcpCommandPanel.Tests
             File.Delete(iniPath);
         }
 
-        // A free port of at most 32767, as the panel reads it with Convert.ToInt16.
+        // A free port for a test host.
         static int FreePort()
         {
             for (int port = new Random().Next(20000, 32000); ; port++)
