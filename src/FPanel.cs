@@ -39,11 +39,11 @@ namespace tcpCommandPanel
         private int myFontSize;
         private string[] ipString= new string[0];
         public Button aButton = new Button();
-        private TcpClient tc = new TcpClient();
+        private TcpClient tcpClient = new TcpClient();
         private IPEndPoint myIpEndPoint;
-        private NetworkStream n;
+        private NetworkStream networkStream;
         private int retryCounter;
-        private int commanCounter;
+        private int commandCounter;
         private int nextCommandButton;
         private int myProgressBarSteps;
 
@@ -359,8 +359,8 @@ namespace tcpCommandPanel
             try
             {                  
                 myIpEndPoint  = new IPEndPoint(hostIP, port);
-                this.tc.Connect(myIpEndPoint);
-                n = tc.GetStream();
+                this.tcpClient.Connect(myIpEndPoint);
+                networkStream = tcpClient.GetStream();
             }
             catch (Exception e)
             {
@@ -650,12 +650,12 @@ namespace tcpCommandPanel
              {
                  for (int i =0; i < workBtn.commands.Count; i++)
                  {
-                     commanCounter++;
+                     commandCounter++;
                      tmpString = workBtn.commands[i] + "\r\n";
                      // ASCII gives one byte per character, so the string length equals the byte
                      // count. Each command ends with CRLF. A failed write skips the rest of this
                      // button's commands.
-                     n.Write(Encoding.ASCII.GetBytes(tmpString), 0, tmpString.Length);
+                     networkStream.Write(Encoding.ASCII.GetBytes(tmpString), 0, tmpString.Length);
                      aConsole.AppendText("\r\n" + DateTime.Now + " -> " + workBtn.commands[i]);
                  }
              }
@@ -721,7 +721,7 @@ namespace tcpCommandPanel
 
         private void timerCheckConnection_Tick(object sender, EventArgs e)
         {
-            if (!tc.Connected)
+            if (!tcpClient.Connected)
                 openConnection();
         }
 
@@ -735,8 +735,8 @@ namespace tcpCommandPanel
                 // Checking DataAvailable first keeps Read from blocking the UI thread. At most
                 // 8192 bytes are taken per 500 ms tick, so one reply may be printed over several
                 // ticks.
-                if (n.DataAvailable)
-                 length = n.Read(receivedBytes, 0, receivedBytes.Length);
+                if (networkStream.DataAvailable)
+                 length = networkStream.Read(receivedBytes, 0, receivedBytes.Length);
             }
             catch (Exception ex)
             {
@@ -768,9 +768,9 @@ namespace tcpCommandPanel
                 string tmpString;
                 foreach (string str in workBtn.commands)
                 {
-                    commanCounter++;
+                    commandCounter++;
                     tmpString = str + "\r\n";
-                    n.Write(Encoding.ASCII.GetBytes(tmpString), 0, tmpString.Length);
+                    networkStream.Write(Encoding.ASCII.GetBytes(tmpString), 0, tmpString.Length);
                     aConsole.AppendText("\r\n" + DateTime.Now + "  -> " + str);
                 }
             }
