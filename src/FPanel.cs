@@ -13,7 +13,7 @@ namespace tcpCommandPanel
 {
     public class FPanel : System.Windows.Forms.Form
     {
-        private const string iniFileName = ("TcpIpCommandInterface.ini");
+        private const string iniFileName = "TcpIpCommandInterface.ini";
         
         private System.ComponentModel.IContainer components;
         private TextBox aConsole;
@@ -294,7 +294,7 @@ namespace tcpCommandPanel
             // at 0, which selects the 8-point default.
             if (myFontSize > 6 & myFontSize < 25)
             {
-                tmpFont = new Font("MS Sans Serif", (float) myFontSize);
+                tmpFont = new Font("MS Sans Serif", myFontSize);
                 aConsole.AppendText("\r\nButtonSize : " + myFontSize.ToString());
             }
 
@@ -319,14 +319,14 @@ namespace tcpCommandPanel
             // Up to 22 buttons use two columns. Beyond that it is count/10 + 1, e.g. 35 buttons
             // give 4 columns.
             if(myButtons.Count > 22)
-                columns = Convert.ToInt16(myButtons.Count / 10) + 1;
+                columns = myButtons.Count / 10 + 1;
             // The extra 230 px leaves room for the docked side panel.
             this.Width = columns *widthOfBtn+10+230;
            
            pn_Buttons.Width = columns * widthOfBtn + 10;
             
             // Integer division plus one, e.g. 5 buttons in 2 columns give 3 rows.
-            rows = Convert.ToInt16(myButtons.Count / columns) + 1;
+            rows = myButtons.Count / columns + 1;
             this.Height = rows * heightOfBtn+40+150;
             pn_Buttons.Height = Height +40;
             foreach (commandButton tmpBtn in myButtons)
@@ -618,14 +618,13 @@ namespace tcpCommandPanel
 
         void commandButton_Click(object aObject, EventArgs e)
         {
-            string[] workStr = new string[0];
+            string[] workStr;
             string tmpString;
             commandButton workBtn = null;
 
             // Button.ToString() yields "System.Windows.Forms.Button, Text: <caption>", so the part
             // after the first ':' is the caption.
-            String strTmp = aObject.ToString();
-            workStr = strTmp.Split(new char[] { ':' }, 2);// get only the button 
+            workStr = aObject.ToString().Split(new char[] { ':' }, 2);// get only the button 
             
             tmpString = workStr[1].Trim();
                 
@@ -673,13 +672,13 @@ namespace tcpCommandPanel
             int pos;
             string auxString = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
-            aConsole.AppendText("\r\nLooking for TcpIpCommandInterface.ini in: ");
+            aConsole.AppendText("\r\nLooking for " + iniFileName + " in: ");
             aConsole.AppendText("\r\n" + auxString);
 
-            if (File.Exists(auxString + "\\TcpIpCommandInterface.ini"))
+            if (File.Exists(auxString + "\\" + iniFileName))
             {
                 aConsole.AppendText(".. -> OK");
-                return auxString + "\\TcpIpCommandInterface.ini";
+                return auxString + "\\" + iniFileName;
             }
             else
                 aConsole.AppendText("..-> not found.");
@@ -700,7 +699,7 @@ namespace tcpCommandPanel
                 return "";
             }
 
-            if (File.Exists(auxString + "\\TcpIpCommandInterface.ini"))
+            if (File.Exists(auxString + "\\" + iniFileName))
             {
                 aConsole.AppendText(".. -> OK");
                 return auxString + iniFileName;
@@ -751,7 +750,7 @@ namespace tcpCommandPanel
          
         private void cB_printServerResponse_CheckedChanged(object sender, EventArgs e)
         {
-            if(cB_printServerResponse.Checked == true)
+            if(cB_printServerResponse.Checked)
                 timerReceive.Enabled = true;
             else
                 timerReceive.Enabled = false;
@@ -794,7 +793,7 @@ namespace tcpCommandPanel
 
         private void cB_autoClicking_CheckedChanged(object sender, EventArgs e)
         {
-            if (cB_autoClicking.Checked == true)
+            if (cB_autoClicking.Checked)
             {
                 if (tB_timerButtonSwitch.Text.Length == 0)
                 {
